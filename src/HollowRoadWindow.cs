@@ -37,11 +37,11 @@ sealed class HollowRoadWindow : Window {
                 core.Settings.AreDevToolsEnabled = false;
                 core.NavigationStarting += (s, e) => { if (!Trusted(e.Uri)) e.Cancel = true; };
                 core.NewWindowRequested += (s, e) => { e.Handled = true; };
-                // Any message that is not an "open:" link is treated as a roster. Errors are
+                // Any string message that is not an "open:" link is treated as a roster. Errors are
                 // swallowed so the page cannot crash the window.
                 core.WebMessageReceived += (s, e) => {
                     if (!Trusted(e.Source)) return;
-                    string value = e.TryGetWebMessageAsString();
+                    string value; try { value = e.TryGetWebMessageAsString(); } catch (ArgumentException) { return; }
                     if (value != null && value.StartsWith("open:")) {
                         string url = value.Substring(5);
                         // Links open in the system browser, and only for the main game host, not
