@@ -71,7 +71,7 @@ sealed class HollowRoadWindow : Window {
     static bool Trusted(string value) { Uri uri; return Uri.TryCreate(value, UriKind.Absolute, out uri) && uri.Scheme == "https" && (uri.Host == new Uri(Game).Host || uri.Host == LegacyHost) && uri.IsDefaultPort; }
     bool Valid(string value) {
         // The length cap matches the serializer's MaxJsonLength.
-        if (string.IsNullOrEmpty(value) || value.Length > 4000000) return false;
+        if (string.IsNullOrEmpty(value) || value.Length > json.MaxJsonLength) return false;
         try {
             Dictionary<string, object> root = json.DeserializeObject(value) as Dictionary<string, object>;
             return root != null && root.ContainsKey("characters") && root["characters"] is System.Collections.IList;
